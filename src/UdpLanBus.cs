@@ -132,9 +132,10 @@ namespace Garretor.LanBuses
         public override void Start()
         {
             _socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            // Binding to the current node's own address and port, then joining the group on that
-            // interface, lets the socket receive both direct and multicast packets.
-            _socket.Bind(IPEndPoint);
+            // Joining the group on the current node's interface lets the socket receive multicast
+            // packets as well as direct ones. Windows delivers both to a socket bound to the node's
+            // own address; other systems deliver multicast only to one bound to the wildcard address.
+            _socket.Bind(OperatingSystem.IsWindows() ? IPEndPoint : new IPEndPoint(IPAddress.Any, IPEndPoint.Port));
             var multicastOption = new MulticastOption(IPAddress.Parse(MulticastAddress), IPEndPoint.Address);
             _socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, multicastOption);
 
