@@ -12,6 +12,9 @@ namespace Garretor.LanBuses.Examples
     /// </summary>
     public static class Program
     {
+        /// <summary>
+        /// 启动节点, 输入结束时停止; 配置有误时打印总线的错误信息并返回1
+        /// </summary>
         public static int Main(string[] args)
         {
             var currentNodeId = int.Parse(args[0]);
