@@ -65,6 +65,11 @@ namespace Garretor.LanBuses
         private readonly MemoryCache _msgCache = new MemoryCache("MsgCache");
 
         /// <summary>
+        /// 组播发送锁, 组播回环是整个SOCKET的设置
+        /// </summary>
+        private readonly SemaphoreSlim _multicastLock = new SemaphoreSlim(1, 1);
+
+        /// <summary>
         /// 消息总线
         /// </summary>
         /// <param name="config">配置</param>
@@ -158,10 +163,11 @@ namespace Garretor.LanBuses
             {
                 while (!_cancellationTokenSource.IsCancellationRequested)
                 {
+                    PacketReceive<UdpNode> packetReceive = null;
                     try
                     {
                         // 接收数据，转换为数据包
-                        var packetReceive = PacketReceivePool.Get();
+                        packetReceive = PacketReceivePool.Get();
                         var receiveResult = await _socket.ReceiveFromAsync(packetReceive.Buffer, SocketFlags.None, _anyEndPoint);
                         packetReceive.SetPacketLength(receiveResult.ReceivedBytes);
 
@@ -171,6 +177,7 @@ namespace Garretor.LanBuses
                         if (!Nodes.TryGetNodeByIP(ip, out var node))
                         {
                             if (_logger is object) _logger.LogWarning("收到未知来源的数据包,IP:" + ip);
+                            (packetReceive as IDisposable).Dispose();
 
                             continue;
                         }
@@ -233,13 +240,18 @@ namespace Garretor.LanBuses
                                 break;
                             case UdpPacketType.ConfirmResponse:
                                 _msgCache.Remove(msgInfo.MessageId.ToString());
+                                (packetReceive as IDisposable).Dispose();
                                 break;
                             default:
+                                (packetReceive as IDisposable).Dispose();
                                 break;
                         }
                     }
                     catch (Exception ex)
                     {
+                        // Every path that hands the packet on or disposes it does so after its
+                        // last throwing call, so here the packet is still ours to return.
+                        (packetReceive as IDisposable)?.Dispose();
                         if (_logger is object) _logger.LogError(ex, $"{nameof(UdpLanBus)}/{nameof(ReceiveWork)}异常");
                     }
                 }
@@ -293,6 +305,16 @@ namespace Garretor.LanBuses
                     return false;
                 }
             }
+            catch
+            {
+                // The send failed, so no response will come: the entry goes, and the waiting task
+                // is cancelled and its continuation awaited, so both can be disposed below and the
+                // send's own error is the one thrown.
+                _responseTasks.TryRemove(messageId, out _);
+                cancellationTokenSource.Cancel();
+                await taskAfterResponse;
+                throw;
+            }
             finally
             {
                 taskResponse.Dispose();
@@ -340,9 +362,18 @@ namespace Garretor.LanBuses
         protected override async Task<bool> SendMethodAsync(PacketSend packet, bool includeSender = false)
         {
             // Loopback decides whether this host also receives its own multicast; it is a
-            // socket-wide setting, so concurrent sends share it.
-            _socket.MulticastLoopback = includeSender;
-            return await SendMethodAsync(packet, _multicastEndPoint);
+            // socket-wide setting, so multicast sends take turns and each keeps its own setting
+            // through its retries.
+            await _multicastLock.WaitAsync();
+            try
+            {
+                _socket.MulticastLoopback = includeSender;
+                return await SendMethodAsync(packet, _multicastEndPoint);
+            }
+            finally
+            {
+                _multicastLock.Release();
+            }
         }
 
         /// <summary>

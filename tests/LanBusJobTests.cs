@@ -62,6 +62,17 @@ namespace Garretor.LanBuses.Tests
         }
 
         [Fact]
+        public void SendToUnreachableNode_ThrowsTheSocketError()
+        {
+            // 192.0.2.1 has no route in the test LAN, so the socket send fails at once.
+            using var node1 = new LanNode(1, 1, "192.0.2.1");
+
+            node1.Type("2 far");
+
+            node1.WaitFor("---> System.Net.Sockets.SocketException (101): Network is unreachable");
+        }
+
+        [Fact]
         public void Receive_DropsDatagramFromUnknownAddress()
         {
             using var node1 = new LanNode(1);

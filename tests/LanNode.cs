@@ -10,7 +10,7 @@ namespace Garretor.LanBuses.Tests
 {
     /// <summary>
     /// An examples/LanBusNode process in the test LAN's namespace lanbus-N (stubs/lan.sh), driven
-    /// through its standard input and read from its output.
+    /// through its standard input and read from its output and error output.
     /// </summary>
     internal sealed class LanNode : IDisposable
     {
@@ -18,12 +18,12 @@ namespace Garretor.LanBuses.Tests
 
         private readonly List<string> _lines = new List<string>();
 
-        public LanNode(int nodeId, int nodeCount = 3)
+        public LanNode(int nodeId, int nodeCount = 3, params string[] moreIPs)
         {
             var dll = Path.Combine(AppContext.BaseDirectory, "LanBusNode.dll");
-            var ips = Enumerable.Range(1, nodeCount).Select(IP);
+            var ips = Enumerable.Range(1, nodeCount).Select(IP).Concat(moreIPs);
             _process = Run(nodeId, new[] { "dotnet", dll, nodeId.ToString() }.Concat(ips));
-            _process.OutputDataReceived += (sender, e) =>
+            DataReceivedEventHandler read = (sender, e) =>
             {
                 lock (_lines)
                 {
@@ -31,7 +31,10 @@ namespace Garretor.LanBuses.Tests
                     Monitor.PulseAll(_lines);
                 }
             };
+            _process.OutputDataReceived += read;
+            _process.ErrorDataReceived += read;
             _process.BeginOutputReadLine();
+            _process.BeginErrorReadLine();
             WaitFor($"LanBus [IP]:{IP(nodeId)},[Port]:1024,启动接收!");
         }
 
@@ -40,7 +43,7 @@ namespace Garretor.LanBuses.Tests
         /// <summary>Starts a command in the namespace of node N.</summary>
         public static Process Run(int nodeId, IEnumerable<string> command)
         {
-            var startInfo = new ProcessStartInfo("ip") { RedirectStandardInput = true, RedirectStandardOutput = true };
+            var startInfo = new ProcessStartInfo("ip") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
             foreach (var arg in new[] { "netns", "exec", $"lanbus-{nodeId}" }.Concat(command))
             {
                 startInfo.ArgumentList.Add(arg);
