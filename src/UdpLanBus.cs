@@ -171,7 +171,7 @@ namespace Garretor.LanBuses
                         var receiveResult = await _socket.ReceiveFromAsync(packetReceive.Buffer, SocketFlags.None, _anyEndPoint);
                         packetReceive.SetPacketLength(receiveResult.ReceivedBytes);
 
-                        var ip = ((IPEndPoint)(receiveResult.RemoteEndPoint)).Address.ToString();
+                        var ip = ((IPEndPoint)receiveResult.RemoteEndPoint).Address.ToString();
 
                         // Packets from addresses not in the node list are logged and dropped.
                         if (!Nodes.TryGetNodeByIP(ip, out var node))
@@ -294,14 +294,14 @@ namespace Garretor.LanBuses
                         Console.WriteLine("收不到响应");
                         // The entry is removed on timeout so a late response does not try to start
                         // a disposed task.
-                        _responseTasks.TryRemove(messageId, out var taskResponseTmp);
+                        _responseTasks.TryRemove(messageId, out _);
                     }
 
                     return result;
                 }
                 else
                 {
-                    _responseTasks.TryRemove(messageId, out var taskResponseTmp);
+                    _responseTasks.TryRemove(messageId, out _);
                     return false;
                 }
             }
